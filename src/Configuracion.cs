@@ -114,9 +114,10 @@ public sealed class Configuracion {
          flags.GetValueOrDefault("correo"), actual.Correo).ToLowerInvariant();
       actual.Clave = PedirDato("Clave de aplicación (fd-...)",
          flags.GetValueOrDefault("clave"), actual.Clave);
-      // A relative folder is resolved against the current working directory before it is stored.
-      actual.CarpetaDestino = Path.GetFullPath(PedirDato("Carpeta destino del respaldo",
-         flags.GetValueOrDefault("destino"), actual.CarpetaDestino));
+      // A relative folder is resolved against the current working directory before it is stored;
+      // an empty one stays empty so that the check below reports it.
+      actual.CarpetaDestino = PedirDato("Carpeta destino del respaldo",
+         flags.GetValueOrDefault("destino"), actual.CarpetaDestino) is { Length: > 0 } destino ? Path.GetFullPath(destino) : "";
       if (flags.TryGetValue("dominio", out var dom) && !string.IsNullOrWhiteSpace(dom)) actual.DominioBase = dom.Trim().ToLowerInvariant();
       // A value that does not parse, or is under 30, is ignored without warning; for example "10"
       // leaves the interval unchanged.

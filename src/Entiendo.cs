@@ -35,6 +35,18 @@ public sealed class RespuestaCambios
     [JsonPropertyName("hayMas")] public bool? HayMas { get; set; }
 }
 
+public sealed class CompartidaSync
+{
+    [JsonPropertyName("id")] public int Id { get; set; }
+    [JsonPropertyName("nombre")] public string Nombre { get; set; } = "";
+}
+
+public sealed class RespuestaCompartidas
+{
+    [JsonPropertyName("success")] public bool Success { get; set; }
+    [JsonPropertyName("compartidas")] public List<CompartidaSync> Compartidas { get; set; } = new();
+}
+
 public sealed class RespuestaContenidoCompartida
 {
     [JsonPropertyName("success")] public bool Success { get; set; }

@@ -47,3 +47,15 @@ public sealed class RespuestaDocumentos {
    /// </summary>
    [JsonPropertyName("documentos")] public List<DocumentoSync> Documentos { get; set; } = new();
 }
+
+public sealed class DocumentoSync {
+   [JsonPropertyName("id")] public int Id { get; set; }
+   [JsonPropertyName("nombre")] public string Nombre { get; set; } = "";
+   [JsonPropertyName("seccion")] public string? Seccion { get; set; }
+   [JsonPropertyName("carpetaId")] public int? CarpetaId { get; set; }
+   [JsonPropertyName("radicado")] public int? Radicado { get; set; }
+   [JsonPropertyName("version")] public int? Version { get; set; }
+   [JsonPropertyName("tamano")] public long? Tamano { get; set; }
+   [JsonPropertyName("updatedAt")] public DateTime ActualizadoEn { get; set; }
+   [JsonPropertyName("eliminado")] public bool Eliminado { get; set; }
+}

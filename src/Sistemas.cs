@@ -116,7 +116,7 @@ public static class Programa
         if (!man.LlenadoCompletado) // llenado inicial: reanudable
         {
             log.Info("Llenado inicial del espejo (reanudable: si se corta, continúa donde iba)...");
-            await sync.PasadaCompleta(forzarBajada: false, ct);
+            await sync.PasadaCompleta(esReconciliacion: false, ct);
             log.Info($"Llenado inicial completo: {sync.Bajados} bajados, {sync.Errores} errores, {man.Docs.Count} documentos custodiados.");
             return;
         }
@@ -128,7 +128,7 @@ public static class Programa
         if (forzarReconciliacion || man.UltimaReconciliacion == null || reconciliacionVencida)
         {
             log.Info("Reconciliación completa contra el servidor...");
-            await sync.PasadaCompleta(forzarBajada: true, ct);
+            await sync.PasadaCompleta(esReconciliacion: true, ct);
             log.Info($"Reconciliación: {sync.Bajados} bajados, {sync.Movidos} reubicados, {sync.Archivados} archivados, {sync.Errores} errores.");
             return;
         }
