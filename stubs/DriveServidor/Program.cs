@@ -93,11 +93,7 @@ app.MapGet("/api/drive/sync/cambios", (string desde, string? sistemas, string? m
       cambios.AddRange((m.Carpetas ?? []).Select(c => (c.UpdatedAt, (object?)null, (object?)CarpetaJson(c, null))));
    }
    var pendientes = cambios.Where(c => c.Cuando.ToUniversalTime() > corte).OrderBy(c => c.Cuando).ToList();
-   var pagina = pendientes.Take(d.TamanoPagina).ToList();
-   if (pagina.Count > 0) {
-      var ultimo = pagina[^1].Cuando;
-      pagina = pendientes.TakeWhile((c, i) => i < d.TamanoPagina || c.Cuando == ultimo).ToList();
-   }
+   var pagina = pendientes.TakeWhile((c, i) => i < d.TamanoPagina || c.Cuando == pendientes[d.TamanoPagina - 1].Cuando).ToList();
    return Results.Json(new {
       success = true,
       cambios = pagina.Where(c => c.Doc is not null).Select(c => c.Doc),
@@ -112,14 +108,14 @@ app.MapGet("/api/drive/webdav/doc/{id:int}/{nombre}", (int id, string nombre) =>
    var todos = d.Expedientes.SelectMany(e => e.Documentos ?? [])
       .Concat(d.MisDocumentos?.Documentos ?? [])
       .Concat((d.Compartidas ?? []).SelectMany(c => c.Documentos ?? []));
-   var doc = Vivos(todos.ToList()).FirstOrDefault(x => x.Id == id);
+   var doc = Vivos(todos).FirstOrDefault(x => x.Id == id);
    return doc is null ? Results.NotFound() : Results.Bytes(Encoding.UTF8.GetBytes(doc.Contenido), "application/octet-stream");
 });
 
 app.Run();
 
-static IEnumerable<Carpeta> Vivas(List<Carpeta>? carpetas) => (carpetas ?? []).Where(c => !c.Eliminado);
-static IEnumerable<Documento> Vivos(List<Documento>? docs) => (docs ?? []).Where(x => !x.Eliminado);
+static IEnumerable<Carpeta> Vivas(IEnumerable<Carpeta>? carpetas) => (carpetas ?? []).Where(c => !c.Eliminado);
+static IEnumerable<Documento> Vivos(IEnumerable<Documento>? docs) => (docs ?? []).Where(x => !x.Eliminado);
 
 static object CarpetaJson(Carpeta c, int? radicado) =>
    new { id = c.Id, nombre = c.Nombre, parentId = c.ParentId, radicado, updatedAt = c.UpdatedAt, eliminado = c.Eliminado };
