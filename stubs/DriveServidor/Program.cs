@@ -84,14 +84,12 @@ app.MapGet("/api/drive/sync/cambios", (string desde, string? sistemas, string? m
    var corte = DateTime.Parse(desde, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
    var deSistemas = (sistemas ?? "").Split(',');
    var cambios = new List<(DateTime Cuando, object? Doc, object? Carpeta)>();
-   foreach (var e in d.Expedientes.Where(e => deSistemas.Contains(e.Sistema))) {
-      cambios.AddRange((e.Documentos ?? []).Select(x => (x.UpdatedAt, (object?)DocJson(x, e.Radicado), (object?)null)));
-      cambios.AddRange((e.Carpetas ?? []).Select(c => (c.UpdatedAt, (object?)null, (object?)CarpetaJson(c, e.Radicado))));
+   void Agregar(List<Documento>? docs, List<Carpeta>? carpetas, int? radicado) {
+      cambios.AddRange((docs ?? []).Select(x => (x.UpdatedAt, (object?)DocJson(x, radicado), (object?)null)));
+      cambios.AddRange((carpetas ?? []).Select(c => (c.UpdatedAt, (object?)null, (object?)CarpetaJson(c, radicado))));
    }
-   if (misDocumentos == "1" && d.MisDocumentos is { } m) {
-      cambios.AddRange((m.Documentos ?? []).Select(x => (x.UpdatedAt, (object?)DocJson(x, null), (object?)null)));
-      cambios.AddRange((m.Carpetas ?? []).Select(c => (c.UpdatedAt, (object?)null, (object?)CarpetaJson(c, null))));
-   }
+   foreach (var e in d.Expedientes.Where(e => deSistemas.Contains(e.Sistema))) Agregar(e.Documentos, e.Carpetas, e.Radicado);
+   if (misDocumentos == "1" && d.MisDocumentos is { } m) Agregar(m.Documentos, m.Carpetas, null);
    var pendientes = cambios.Where(c => c.Cuando.ToUniversalTime() > corte).OrderBy(c => c.Cuando).ToList();
    var pagina = pendientes.TakeWhile((c, i) => i < d.TamanoPagina || c.Cuando == pendientes[d.TamanoPagina - 1].Cuando).ToList();
    return Results.Json(new {
