@@ -163,6 +163,10 @@ public sealed class Api {
             // ignored, and the next attempt's Create truncates the file anyway.
             try { if (File.Exists(tmp)) File.Delete(tmp); } catch (IOException) { }
             await Task.Delay(TimeSpan.FromSeconds(intento * 10 - 5), ct);
+         } catch {
+            // Last attempt or cancelled: the partial file is removed before the error goes up.
+            try { if (File.Exists(tmp)) File.Delete(tmp); } catch (IOException) { }
+            throw;
          }
       }
    }

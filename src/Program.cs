@@ -210,8 +210,8 @@ public sealed class Sincronizador(Configuracion cfg, Api api, Manifiesto man, Re
             // A failed timestamp write is ignored. The file is already in place and registered
             // below.
             try { File.SetLastWriteTimeUtc(final, d.ActualizadoEn.ToUniversalTime()); } catch (IOException) { }
-            if (previo is not null && previo.Ruta != ruta) BorrarSiHuerfano(previo.Ruta, ruta);
             man.RegistrarDoc(clave, ruta, d);
+            if (previo is not null && previo.Ruta != ruta) BorrarSiHuerfano(previo.Ruta, ruta);
             Bajados++;
             log.Info($"Bajado: {ruta} ({bytes:N0} bytes, v{d.Version.GetValueOrDefault()})");
             GuardarPeriodico();

@@ -36,9 +36,9 @@ public sealed class Registro : IDisposable
             if (new FileInfo(_rutaLog).Length < MaxBytes) return;
             _escritor?.Dispose();
             string viejo = _rutaLog + ".1";
-            if (File.Exists(viejo)) File.Delete(viejo);
-            File.Move(_rutaLog, viejo);
-            Abrir();
+            // If the move fails, the same file is opened again and the rotation is retried on the next write.
+            try { if (File.Exists(viejo)) File.Delete(viejo); File.Move(_rutaLog, viejo); }
+            finally { Abrir(); }
         }
         catch { /* rotar nunca debe tumbar la sincronización */ }
     }

@@ -84,6 +84,12 @@ public class TrabajosTests
             poder["version"] = 2;
             poder["contenido"] = "Poder autenticado";
             poder["updatedAt"] = "2026-12-10T10:00:00.000Z";
+            // Contenido y nombre nuevos a la vez: se baja a la ruta nueva y la vieja no queda duplicada.
+            var peticion = sanchez["documentos"]![2]!;
+            peticion["nombre"] = "Derecho de peticion firmado.docx";
+            peticion["version"] = 3;
+            peticion["contenido"] = "peticion v3";
+            peticion["updatedAt"] = "2026-12-10T10:30:00.000Z";
             var cedula = d["expedientes"]![1]!["documentos"]![0]!;
             cedula["eliminado"] = true;
             cedula["updatedAt"] = "2026-12-10T11:00:00.000Z";
@@ -99,6 +105,8 @@ public class TrabajosTests
         Assert.Equal("Poder autenticado", e.Leer($"{Sanchez}/1. Documentos/Poder.pdf"));
         Assert.Equal("foto del choque", e.Leer($"{Sanchez}/1. Documentos/Anexos/Fotos/Choque.jpg"));
         Assert.False(Directory.Exists(Path.Combine(e.Destino, $"{Sanchez}/1. Documentos/Pruebas")));
+        Assert.Equal("peticion v3", e.Leer($"{Sanchez}/3. Actuaciones Prejudiciales/Derecho de peticion firmado.docx"));
+        Assert.False(e.Existe($"{Sanchez}/3. Actuaciones Prejudiciales/Derecho de peticion.docx"));
         Assert.False(e.Existe("2. Reclamaciones/150002 Gomez/1. Documentos/Cedula.pdf"));
         Assert.Equal("cedula", e.Leer($"_Archivo del espejo/{DateTime.Now:yyyy-MM-dd}/2. Reclamaciones/150002 Gomez/1. Documentos/Cedula.pdf"));
         Assert.Equal("acta", e.Leer("3. Procesos judiciales/20503 Nuevo/1. Documentos/Acta.pdf"));
