@@ -225,7 +225,7 @@ public sealed class Manifiesto {
    private static readonly JsonSerializerOptions OpcionesJson = new() { WriteIndented = false };
 
    /// <summary>Carpeta de estado dentro del destino.</summary>
-   public static string CarpetaEstado(string destino) => Path.Combine(destino, "_Espejo Elvinex Drive");
+   public static string CarpetaEstado(string destino) => Path.Combine(destino, Rutas.NomEstado);
 
    public static Manifiesto Cargar(string destino) {
       var ruta = Path.Combine(CarpetaEstado(destino), "manifiesto.json");
@@ -310,7 +310,7 @@ public sealed class Manifiesto {
       if (c.Radicado is { } r) {
          return Expedientes.TryGetValue(r, out var exp) ? exp.Carpeta + "/" + Secciones.NombreCarpeta("documentos") : null;
       }
-      return "1. Mis documentos";
+      return Rutas.NomMisDocs;
    }
 
    /// <summary>Reapunta todos los docs que vivían bajo <paramref name="prefijoViejo"/> al nuevo prefijo (carpeta tocada/renombrada). Devuelve cuántos.</summary>

@@ -141,11 +141,11 @@ public sealed class Sincronizador(Configuracion cfg, Api api, Manifiesto man, Re
     {
         var resp = await api.MisDocumentos(ct);
         foreach (var c in resp.Carpetas ?? []) man.RegistrarCarpeta(c);
-        Directory.CreateDirectory(Rutas.EnDisco(cfg.CarpetaDestino, "1. Mis documentos"));
+        Directory.CreateDirectory(Rutas.EnDisco(cfg.CarpetaDestino, Rutas.NomMisDocs));
         // "1. Mis documentos" se crea SIEMPRE, aunque el resto esté vacío.
         foreach (var c in resp.Carpetas ?? [])
         {
-            var ruta = man.RutaCarpeta(c.Id, "1. Mis documentos");
+            var ruta = man.RutaCarpeta(c.Id, Rutas.NomMisDocs);
             if (ruta is not null) Directory.CreateDirectory(Rutas.EnDisco(cfg.CarpetaDestino, ruta));
         }
         foreach (var d in resp.Documentos)
